@@ -136,12 +136,12 @@ public class ModuleTests : System.IDisposable
         module.SetPosID(item, 5);
         Assert.True(Text(0x1300 + 80) == "------" && Bar(0x1300, 0, 0));
         Assert.True(Text(0x1500 + 80) == "Mov   " && Bar(0x1500, 9, 1));
-        var consumables = mConfig.XmlRead<DGUS2Cfg>(Path.Combine(pty.Folder, "DGUS2.xml"), true).Consumables;
+        var consumables = mConfig.XmlRead<DGUS2Cfg>(module._sysCfg, true).Consumables;
         Assert.Equal(new[] { "", "MoveFilter" }, new[] { consumables[2].Name, consumables[4].Name });
 
         module.SetPosID(item, 0);
         Assert.True(Text(0x1500 + 80) == "------" && Bar(0x1500, 0, 0));
-        consumables = mConfig.XmlRead<DGUS2Cfg>(Path.Combine(pty.Folder, "DGUS2.xml"), true).Consumables;
+        consumables = mConfig.XmlRead<DGUS2Cfg>(module._sysCfg, true).Consumables;
         Assert.DoesNotContain(consumables, c => c.Name == "MoveFilter");
     }
 
