@@ -9,12 +9,13 @@ using System.Threading.Tasks;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 
 namespace UniLib.Modules;
 
 /// <summary>
 /// Talks to the display over one serial port. Every write is followed by a blocking read of the
-/// reply, so calls must not run concurrently on the same port.
+/// reply, so each write and its read hold the object's lock.
 /// </summary>
 public class DGUS2Equipment
 {
@@ -54,6 +55,7 @@ public class DGUS2Equipment
     /// </summary>
     /// <param name="address"></param>
     /// <returns></returns>
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public short Recv(short address)
     {
         // Read request for one word. The reply is expected to be 2 bytes longer than the request,
@@ -62,7 +64,7 @@ public class DGUS2Equipment
         serialPort.Write(bytes, 0, bytes.Length);
 
         byte[] recv = new byte[bytes.Length + 2];
-        serialPort.Read(recv, 0, recv.Length);
+        serialPort.BaseStream.ReadExactly(recv);
         // Only the frame header is checked, and -1 is also returned when no valid header arrives.
         if (recv[0] == 0x5A && recv[1] == 0xA5)
         {
@@ -77,6 +79,7 @@ public class DGUS2Equipment
     /// </summary>
     /// <param name="address"></param>
     /// <param name="value"></param>
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public bool Send(short address, short value)
     {
         // The value is put in big-endian order. For example, 3 is sent as 00 03.
@@ -86,7 +89,7 @@ public class DGUS2Equipment
         // The acknowledgement is 6 bytes: header, length, command, then the bytes 0x4F 0x4B at
         // positions 4 and 5.
         byte[] recv = new byte[6];
-        serialPort.Read(recv, 0, recv.Length);
+        serialPort.BaseStream.ReadExactly(recv);
         if (recv[0] == 0x5A && recv[1] == 0xA5)
         {
             if (recv[4] == 0x4F && recv[5] == 0x4B)
@@ -101,6 +104,7 @@ public class DGUS2Equipment
     /// </summary>
     /// <param name="address"></param>
     /// <param name="value"></param>
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public bool Send(short address, string value)
     {
         // The name field is exactly 6 characters wide. Padding with spaces overwrites any leftover
@@ -121,7 +125,7 @@ public class DGUS2Equipment
         serialPort.Write(buffer, 0, buffer.Length);
 
         byte[] recv = new byte[6];
-        serialPort.Read(recv, 0, recv.Length);
+        serialPort.BaseStream.ReadExactly(recv);
         if (recv[0] == 0x5A && recv[1] == 0xA5)
         {
             if (recv[4] == 0x4F && recv[5] == 0x4B)
@@ -222,7 +226,10 @@ public class DGUS2Equipment
                         });
                     });
                 }
-                catch { }
+                catch (Exception e)
+                {
+                    Log.Error(e);
+                }
                
                 await Task.Delay(s1);
             }
@@ -261,11 +268,11 @@ public class DGUS2Equipment
                         var id3 = (short)((consumableItem.Value / consumableItem.MaxValue) * 20);
                         Send((short)consumable.Address, id3, 1);
                     }
+                    return true;
                 }
             }
         }
 
-        // The result is false even after a successful redraw.
         return false;
     }
    

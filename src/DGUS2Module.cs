@@ -177,7 +177,10 @@ public class DGUS2Module : IModule
                     }
                 });
             }
-            catch { }
+            catch (Exception e)
+            {
+                Log.Error(e);
+            }
             await Task.Delay(1000);
         }
         

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
@@ -156,5 +157,20 @@ public class ModuleTests : System.IDisposable
         manager.SetConsumableItem(item);
         module.SetPosID(item);
         Assert.Equal("Tape  ", Text(0x1400 + 80));
+    }
+
+    [Fact]
+    public void ReadsDuringARefreshGetTheirOwnReply()
+    {
+        Start("ReadInk");
+        var item = Put("ReadInk", 5);
+        Pty.Until(() => Bar(0x1100, 1, 1));
+
+        // The count rises on every read, so each refresh redraws the slot while the host reads
+        // the alias's first word, "Re".
+        for (var end = DateTime.Now.AddSeconds(3); DateTime.Now < end; item.Value += 0.01)
+        {
+            Assert.Equal(0x5265, module.dGUS2Equipment.Recv(0x1100 + 80));
+        }
     }
 }
