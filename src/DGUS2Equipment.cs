@@ -68,9 +68,7 @@ public class DGUS2Equipment
         // Only the frame header is checked, and -1 is also returned when no valid header arrives.
         if (recv[0] == 0x5A && recv[1] == 0xA5)
         {
-            var bArray = recv.TakeLast(2).ToArray();
-            var value = BinaryPrimitives.ReadInt16BigEndian(bArray);
-            return value;
+            return BinaryPrimitives.ReadInt16BigEndian(recv.TakeLast(2).ToArray());
         }
         return -1;
     }
@@ -166,7 +164,7 @@ public class DGUS2Equipment
         buffer.Add(0x5A);
         buffer.Add(0xA5);
         buffer.Add(instruction);
-        buffer.AddRange(BitConverter.GetBytes(BinaryPrimitives.ReverseEndianness((short)address)));
+        buffer.AddRange(BitConverter.GetBytes(BinaryPrimitives.ReverseEndianness(address)));
         buffer.AddRange(values);
 
         // The length byte goes after the 2-byte header and counts everything after itself. For
@@ -261,12 +259,12 @@ public class DGUS2Equipment
                     else if (consumableItem.Value > consumableItem.WarningValue && consumableItem.EnableWarning)
                     {
                         var id2 = (short)((consumableItem.Value / consumableItem.MaxValue) * 20);
-                        Send((short)consumable.Address, id2, 2);
+                        Send(consumable.Address, id2, 2);
                     }
                     else
                     {
                         var id3 = (short)((consumableItem.Value / consumableItem.MaxValue) * 20);
-                        Send((short)consumable.Address, id3, 1);
+                        Send(consumable.Address, id3, 1);
                     }
                     return true;
                 }
