@@ -183,7 +183,7 @@ public class DGUS2Equipment
         {
             // The delay lets Initialization's writes finish before the first refresh.
             await Task.Delay(3000);
-            TimeSpan s1 = new TimeSpan(0, 0, dGUS2Cfg.SerialPortCfg.interval);
+            TimeSpan interval = new TimeSpan(0, 0, dGUS2Cfg.SerialPortCfg.interval);
             while (true)
             {
                 try
@@ -207,18 +207,18 @@ public class DGUS2Equipment
                                     // example, a Value of 45 with a MaxValue of 100 gives 9 cells.
                                     // The alarm check comes before the warning check, so alarm
                                     // colour 3 wins over warning colour 2.
-                                    var id = (short)((consumableItem.Value / consumableItem.MaxValue) * 20);
-                                    Send(item.Address, id, 3);
+                                    var cells = (short)((consumableItem.Value / consumableItem.MaxValue) * 20);
+                                    Send(item.Address, cells, 3);
                                 }
                                 else if (consumableItem.Value > consumableItem.WarningValue && consumableItem.EnableWarning)
                                 {
-                                    var id = (short)((consumableItem.Value / consumableItem.MaxValue) * 20);
-                                    Send(item.Address, id, 2);
+                                    var cells = (short)((consumableItem.Value / consumableItem.MaxValue) * 20);
+                                    Send(item.Address, cells, 2);
                                 }
                                 else
                                 {
-                                    var id = (short)((consumableItem.Value / consumableItem.MaxValue) * 20);
-                                    Send(item.Address, id, 1);
+                                    var cells = (short)((consumableItem.Value / consumableItem.MaxValue) * 20);
+                                    Send(item.Address, cells, 1);
                                 }
                             }
                         });
@@ -229,7 +229,7 @@ public class DGUS2Equipment
                     Log.Error(e);
                 }
                
-                await Task.Delay(s1);
+                await Task.Delay(interval);
             }
         }
         catch (Exception e)
@@ -241,11 +241,11 @@ public class DGUS2Equipment
     public bool UpdatePos(Consumable consumable)
     {
         var consumableService = ConsumableManager.GetInstance();
-        foreach (var item in consumableService.Panels)
+        foreach (var panel in consumableService.Panels)
         {
-            foreach (var id in item.Items)
+            foreach (var name in panel.Items)
             {
-                var consumableItem = consumableService.GetConsumableItem(id);
+                var consumableItem = consumableService.GetConsumableItem(name);
                 if (consumable.Name == consumableItem.Name)
                 {
                     // The slot's own Alias is sent here, so callers set it before calling this
@@ -253,18 +253,18 @@ public class DGUS2Equipment
                     Send((short)(consumable.Address + 80), consumable.Alias);
                     if (consumableItem.Value > consumableItem.AlarmValue && consumableItem.EnableAlarm)
                     {
-                        var id1 = (short)((consumableItem.Value / consumableItem.MaxValue) * 20);
-                        Send(consumable.Address, id1, 3);
+                        var cells = (short)((consumableItem.Value / consumableItem.MaxValue) * 20);
+                        Send(consumable.Address, cells, 3);
                     }
                     else if (consumableItem.Value > consumableItem.WarningValue && consumableItem.EnableWarning)
                     {
-                        var id2 = (short)((consumableItem.Value / consumableItem.MaxValue) * 20);
-                        Send(consumable.Address, id2, 2);
+                        var cells = (short)((consumableItem.Value / consumableItem.MaxValue) * 20);
+                        Send(consumable.Address, cells, 2);
                     }
                     else
                     {
-                        var id3 = (short)((consumableItem.Value / consumableItem.MaxValue) * 20);
-                        Send(consumable.Address, id3, 1);
+                        var cells = (short)((consumableItem.Value / consumableItem.MaxValue) * 20);
+                        Send(consumable.Address, cells, 1);
                     }
                     return true;
                 }
